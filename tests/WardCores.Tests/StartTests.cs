@@ -12,8 +12,8 @@ namespace WardCores.Tests
         [Fact]
         public void PluginStartsWithEveryMemberFoundAndLogsReady()
         {
-            Assert.DoesNotContain(_game.Log, line => line.Contains("Not found in this Valheim version"));
-            Assert.Contains("[Info   :Ward Cores] Ward Cores 1.2.0 ready", _game.Log);
+            Assert.DoesNotContain(_game.StartLog, line => line.Contains("Not found in this Valheim version"));
+            Assert.Contains("[Info   :Ward Cores] Ward Cores 1.2.0 ready", _game.StartLog);
         }
     }
 }
