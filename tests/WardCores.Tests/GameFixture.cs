@@ -40,6 +40,7 @@ namespace WardCores.Tests
             ItemDrop.s_instances.Clear();
             Player.GetInventory().GetAllItems().Clear();
             Localization.instance.SetLanguage("English");
+            Player.m_localPlayer = Player;
             MessageHud.Shown.Clear();
             Log.Clear();
         }
