@@ -254,7 +254,7 @@ namespace WardCores.Core
             double remaining = cost;
             for (int i = 0; i < count && remaining > 0d; i++)
             {
-                // Example: cost 30 across 2, 10, 50 gives 2, then 14, then 14, with nothing left
+                // Example: cost 30 across 2, 10, 50 gives 2, then 10, then 18, with nothing left
                 // over.
                 double take = Math.Min(pool[i], remaining / (count - i));
                 shares[order[i]] = (float)take;

@@ -42,8 +42,49 @@ namespace WardCores.Tests
             Localization.instance.SetLanguage("English");
             Player.m_localPlayer = Player;
             MessageHud.Shown.Clear();
+            Transform texts = DamageText.instance.transform;
+            while (texts.childCount > 0) UnityEngine.Object.Destroy(texts.GetChild(0).gameObject);
             Log.Clear();
         }
+
+        // A hostile monster with the given health, stagger factor and modifiers.
+        public Character AddCreature(Vector3 position, float health = 100f, float staggerFactor = 0.5f)
+        {
+            var go = new GameObject("Greydwarf");
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<MonsterAI>();
+            var creature = go.AddComponent<Character>();
+            creature.m_name = "Greydwarf";
+            creature.m_health = health;
+            creature.m_staggerDamageFactor = staggerFactor;
+            return creature;
+        }
+
+        public WearNTear AddPiece(Vector3 position)
+        {
+            var go = new GameObject("wood_wall");
+            go.transform.position = position;
+            go.AddComponent<ZNetView>();
+            go.AddComponent<Collider>();
+            return go.AddComponent<WearNTear>();
+        }
+
+        // The in-world texts shown since the reset, with whether rich text is on.
+        public List<string> Texts()
+        {
+            var texts = new List<string>();
+            Transform root = DamageText.instance.transform;
+            for (int i = 0; i < root.childCount; i++)
+            {
+                var text = root.GetChild(i).GetComponent<TMPro.TMP_Text>();
+                texts.Add(text.text + (text.richText ? " (rich)" : ""));
+            }
+            return texts;
+        }
+
+        // As a player sleeping: world time jumps.
+        public void Skip(float seconds) => ZNet.instance.SetTime(ZNet.instance.GetTime().AddSeconds(seconds));
 
         public string ConfigFile => Path.Combine(ConfigFolder, Plugin.Guid + ".cfg");
 
