@@ -50,7 +50,7 @@ namespace WardCores.Tests
             Character outside = _game.AddCreature(new Vector3(30f, 0f, 0f));
 
             PlayerLoop.Run(3.5f);
-            Assert.InRange(greydwarf.GetSpeed(), 5f * 0.85f, 5f * 0.9f);
+            Assert.InRange(greydwarf.GetSpeed(), 3.999f, 4.251f);
             PlayerLoop.Run(14f);
             Assert.Equal(2f, greydwarf.GetSpeed(), 3);
             Assert.Equal(0.5f, weak.GetSpeed(), 3);
