@@ -1,4 +1,3 @@
-using System.IO;
 using BepInEx;
 using UnityEngine;
 
@@ -11,7 +10,6 @@ namespace WardCores.Example
         public static Plugin StartPlugin(string configFolder)
         {
             Paths.ConfigPath = configFolder;
-            Directory.CreateDirectory(configFolder);
             return new GameObject("BepInEx_Manager").AddComponent<Plugin>();
         }
 

@@ -24,13 +24,6 @@ namespace WardCores.Tests
             _game.Skip(1000f);
         }
 
-        private static float Energy(PrivateArea ward)
-        {
-            ZDO zdo = WardStore.Zdo(ward);
-            WardStore.TryGetMax(zdo, out float max);
-            return WardStore.Energy(zdo, max, WardStore.Now());
-        }
-
         private HitData Hit(float slash, Character attacker = null) => Hit(_piece, slash, attacker);
 
         private static HitData Hit(WearNTear piece, float slash, Character attacker = null)
@@ -49,17 +42,17 @@ namespace WardCores.Tests
             _piece.Damage(Hit(50f));
 
             Assert.Equal(100f, _piece.GetHealth());
-            Assert.Equal(550f, Energy(_ward), 3);
+            Assert.Equal(550f, GameFixture.Energy(_ward), 3);
             Assert.Equal(new[] { "<color=#5AB4FF>⚡50</color> (rich)", "0" }, _game.Texts());
             Assert.Contains(_game.Log, line => line.EndsWith("Absorbed 50 of 50 (vanilla 75) on wood_wall, wards: guard_stone@600 (100%) pays 50, reaches piece: 0"));
             PlayerLoop.Run(2f);
-            Assert.Equal(553f, Energy(_ward), 3);
+            Assert.Equal(553f, GameFixture.Energy(_ward), 3);
 
             var chop = new HitData { m_point = _piece.transform.position };
             chop.m_damage.m_chop = 40f;
             Settings.ToolDamageFactor.Value = 0.5f;
             _piece.Damage(chop);
-            Assert.Equal(533f, Energy(_ward), 3);
+            Assert.Equal(533f, GameFixture.Energy(_ward), 3);
         }
 
         [Fact]
@@ -68,13 +61,13 @@ namespace WardCores.Tests
             PrivateArea second = Host.AddWard(_game.Player, new Vector3(2f, 0f, 0f));
             _game.Skip(1000f);
             _piece.Damage(Hit(100f));
-            Assert.Equal(550f, Energy(_ward), 3);
-            Assert.Equal(550f, Energy(second), 3);
+            Assert.Equal(550f, GameFixture.Energy(_ward), 3);
+            Assert.Equal(550f, GameFixture.Energy(second), 3);
 
             WardStore.Drain(second, 1000f);
             WardStore.Drain(_ward, 520f);
             _piece.Damage(Hit(100f));
-            Assert.Equal(0f, Energy(_ward), 3);
+            Assert.Equal(0f, GameFixture.Energy(_ward), 3);
             Assert.Equal(30f, _piece.GetHealth(), 3);
             Assert.Equal("70", _game.Texts()[^1]);
             Assert.False(_ward.IsEnabled());
@@ -89,7 +82,7 @@ namespace WardCores.Tests
         {
             _piece.Damage(Hit(50f, _game.Player));
             Assert.Equal(50f, _piece.GetHealth());
-            Assert.Equal(600f, Energy(_ward));
+            Assert.Equal(600f, GameFixture.Energy(_ward));
             Assert.Equal(new[] { "50" }, _game.Texts());
         }
 
@@ -100,10 +93,10 @@ namespace WardCores.Tests
             Character troll = _game.AddCreature(new Vector3(5f, 0f, 0f));
             _piece.Damage(Hit(30f, troll));
             _game.AddPiece(new Vector3(-1f, 0f, 0f)).Damage(Hit(_piece, 90f, troll));
-            Assert.Equal(600f, Energy(_ward));
+            Assert.Equal(600f, GameFixture.Energy(_ward));
 
             PlayerLoop.RunFrame(0.01f);
-            Assert.Equal(540f, Energy(_ward), 2);
+            Assert.Equal(540f, GameFixture.Energy(_ward), 2);
             Assert.Contains(_game.Log, line => line.EndsWith("Splash of 2 hit(s): charged 60 (120 ÷ 2)"));
 
             var go = new GameObject("aoe");

@@ -85,7 +85,7 @@ namespace WardCores.Tests
             float dealt = 400f - troll.GetHealth();
             Assert.True(dealt >= 16f && dealt % 4f == 0f);
             foreach (PrivateArea ward in new[] { first, second })
-                Assert.Equal(3600f - dealt * 0.5f / 2f, WardStore.Energy(WardStore.Zdo(ward), 3600f, WardStore.Now()), 3);
+                Assert.Equal(3600f - dealt * 0.5f / 2f, GameFixture.Energy(ward), 3);
             Assert.Contains(_game.Log, line => line.EndsWith("Freeze Greydwarf for 4 frost, 2 ward(s) pay 1 each"));
             Assert.Contains("<color=#5AB4FF>⚡1</color> (rich)", _game.Texts());
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using BepInEx.Logging;
 using UnityEngine;
+using WardCores.Core;
 using WardCores.Example;
 using Xunit;
 
@@ -81,6 +82,14 @@ namespace WardCores.Tests
                 texts.Add(text.text + (text.richText ? " (rich)" : ""));
             }
             return texts;
+        }
+
+        // The ward's charge right now, out of its core's max.
+        public static float Energy(PrivateArea ward)
+        {
+            ZDO zdo = WardStore.Zdo(ward);
+            WardStore.TryGetMax(zdo, out float max);
+            return WardStore.Energy(zdo, max, WardStore.Now());
         }
 
         // As a player sleeping: world time jumps.

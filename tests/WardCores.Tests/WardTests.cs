@@ -24,7 +24,7 @@ namespace WardCores.Tests
 
         private Player Stranger() => Host.AddPlayer(2002L, "Stranger", new Vector3(1f, 0f, 0f));
         private ZDO Zdo => WardStore.Zdo(_ward);
-        private float Energy => WardStore.Energy(Zdo, 600f, WardStore.Now());
+        private float Energy => GameFixture.Energy(_ward);
         private string LastMessage => MessageHud.Shown.Last();
         private ItemDrop.ItemData Held(string prefab) =>
             _owner.GetInventory().GetAllItems().First(item => item.m_dropPrefab.name == prefab);
