@@ -263,11 +263,9 @@ public class StatusEffect : ScriptableObject
 {
     public string m_name = "";
     public Sprite m_icon;
-    public float m_ttl;
     public EffectList m_startEffects = new EffectList();
     protected GameObject[] m_startEffectInstances = new GameObject[0];
     protected Character m_character;
-    protected float m_time;
 
     public int NameHash() => name.GetStableHashCode();
 
@@ -278,8 +276,8 @@ public class StatusEffect : ScriptableObject
     }
 
     public virtual void SetLevel(int itemLevel, float skillLevel) { }
-    public virtual void UpdateStatusEffect(float dt) => m_time += dt;
-    public virtual bool IsDone() => m_ttl > 0f && m_time > m_ttl;
+    public virtual void UpdateStatusEffect(float dt) { }
+    public virtual bool IsDone() => false;
     public virtual void ModifySpeed(float baseSpeed, ref float speed, Character character, Vector3 dir) { }
 
     public virtual void Stop()
@@ -307,7 +305,6 @@ public class SEMan
 
     public SEMan(Character character) => m_character = character;
 
-    public List<StatusEffect> GetStatusEffects() => m_statusEffects;
     public bool HaveStatusEffect(int nameHash) => GetStatusEffect(nameHash) != null;
     public StatusEffect GetStatusEffect(int nameHash) => m_statusEffects.Find(se => se.NameHash() == nameHash);
 
@@ -328,14 +325,6 @@ public class SEMan
         effect.Setup(m_character);
         effect.SetLevel(itemLevel, skillLevel);
         return effect;
-    }
-
-    public void RemoveStatusEffect(int nameHash)
-    {
-        StatusEffect have = GetStatusEffect(nameHash);
-        if (have == null) return;
-        have.Stop();
-        m_statusEffects.Remove(have);
     }
 
     public void Update(float dt)

@@ -55,10 +55,7 @@ public class PrivateArea : MonoBehaviour
     }
 
     [MethodImpl(MethodImplOptions.NoInlining)]
-    public void UpdateStatus() => m_statusShown = IsEnabled();
-
-    // Whether the ward showed itself on at its last status update.
-    public bool m_statusShown;
+    public void UpdateStatus() { }
 
     public bool IsEnabled() => m_nview.IsValid() && m_nview.GetZDO().GetBool("enabled", false);
 
