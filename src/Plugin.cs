@@ -13,7 +13,7 @@ namespace WardCores
     // Entry point only: bind the settings, check the game surface the patches need, apply the patches and
     // drive the per-frame updates.
     [BepInPlugin(Guid, Name, Version)]
-    [BepInDependency("_shudnal.ConditionalConfigSync", "1.0.10")]
+    [BepInDependency(SyncGuid, SyncMinimumVersion)]
     [BepInProcess("valheim.exe")]
     [BepInProcess("valheim_server.exe")]
     public sealed class Plugin : BaseUnityPlugin

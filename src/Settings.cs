@@ -27,7 +27,7 @@ namespace WardCores
         /// The default core list, in the Prefab:MaxEnergy form that CoreTable.Parse reads; it must
         /// keep BuiltIn's prefab, or wards carrying the built-in core have no shield.
         /// </summary>
-        private const string DefaultCores = "SurtlingCore:600, Upgrader0Armor:800, Upgrader1Armor:1000, Thunderstone:1000, Upgrader2Armor:1200, FrostCore:1400, DragonTear:1600, Upgrader3Armor:1800, YagluthDrop:2000, Upgrader4Armor:2200, Wisp:2400, BlackCore:2600, Upgrader5Armor:2800, MoltenCore:3000, FaderEmber:3200, Upgrader6Armor:3400, FrozenFuel:3600, OrbFrostFire:3800, OrbThunderBlood:3800, Upgrader7Armor:4000";
+        private const string DefaultCores = CoreTable.DefaultList;
 
         internal static ConfigEntry<string> CoreList;
         internal static ConfigEntry<string> BuiltIn;
@@ -80,7 +80,7 @@ namespace WardCores
         private static int _order;
 
         /// <summary>
-        /// Unused marker; the legacy MaxEnergy lookup binds its own -1 default directly.
+        /// The legacy MaxEnergy lookup's default, marking a key missing from the file.
         /// </summary>
         private const float NotInFile = -1f;
 
@@ -89,7 +89,7 @@ namespace WardCores
             _config = config;
             // The client's version must be at least MinimumRequiredVersion, and ModRequired keeps
             // clients without the mod off a server that runs it.
-            _sync = new ConfigSync("valheim.wardcores") { DisplayName = "Ward Cores", CurrentVersion = "1.2.0", MinimumRequiredVersion = "1.2.0", ModRequired = true };
+            _sync = new ConfigSync(Plugin.Guid) { DisplayName = Plugin.Name, CurrentVersion = Plugin.Version, MinimumRequiredVersion = Plugin.Version, ModRequired = true };
 
             CoreList = Server(CoresSection, "List", DefaultCores,
                 "Prefab:MaxEnergy, comma separated, e.g. DragonTear:1600. Names are case-sensitive, decimals use a dot; broken entries are skipped with a warning in the log. A ward whose core is removed from the list has no shield until a listed core is installed. Items from other mods work by their prefab name.",
@@ -113,24 +113,24 @@ namespace WardCores
             FuelCapacity = Server(FuelSection, "FuelCapacity", 50, "Fuel items a ward can hold.", new AcceptableValueRange<int>(1, 1000));
 
             ThunderstoneEnabled = Server(ThunderSection, "ThunderstoneEnabled", true, "Whether wards running the Thunder Stone strike back with lightning. Whether it is a core at all, and its max energy, come from [Cores] List. Off: it works like any other core.");
-            RetaliationDamageFactor = Server(ThunderSection, "RetaliationDamageFactor", 0.5f, "Share of the absorbed damage the lightning strike returns to the attacker, once per attack (FullRetaliation sets which wards' absorption counts): 0 = stagger only, 1 = all of it.", new AcceptableValueRange<float>(0f, 2f));
-            FullRetaliation = Server(ThunderSection, "FullRetaliation", true, FullRetaliationText("strike", "Thunder Stone"));
+            RetaliationDamageFactor = Server(ThunderSection, "RetaliationDamageFactor", Retaliation.DefaultFactor, "Share of the absorbed damage the lightning strike returns to the attacker, once per attack (FullRetaliation sets which wards' absorption counts): 0 = stagger only, 1 = all of it.", new AcceptableValueRange<float>(0f, 2f));
+            FullRetaliation = Server(ThunderSection, "FullRetaliation", Retaliation.DefaultFull, FullRetaliationText("strike", "Thunder Stone"));
             StaggerAttackers = Server(ThunderSection, "StaggerAttackers", true, "Whether the strike staggers the attacker. Creatures the game never staggers, like bosses, stay unstaggered.");
 
             MoltenEnabled = Server(FireSection, "MoltenCoreEnabled", true, "Whether wards running the Molten Core burn every attacker they absorb. Whether it is a core at all, and its max energy, come from [Cores] List. Off: it works like any other core.");
-            MoltenRetaliationDamageFactor = Server(FireSection, "RetaliationDamageFactor", 0.5f, "Share of the absorbed damage that comes back as fire, once per attack, burning over a few seconds (FullRetaliation sets which wards' absorption counts): 0 = none, 1 = all of it.", new AcceptableValueRange<float>(0f, 2f));
-            MoltenFullRetaliation = Server(FireSection, "FullRetaliation", true, FullRetaliationText("burn", "Molten Core"));
-            MoltenBurnSeconds = Server(FireSection, "BurnSeconds", 8f, "How long each attack's burn lasts. Every attack adds its own stack, burning its fire evenly over this time, and the stacks burn side by side. Water makes them run out six times as fast.", new AcceptableValueRange<float>(1f, 30f));
-            MoltenMaxStacks = Server(FireSection, "MaxStacks", 0, "The most burn stacks one attacker carries at once; an attack beyond it replaces the oldest stack. 0 = no limit.", new AcceptableValueRange<int>(0, 100));
+            MoltenRetaliationDamageFactor = Server(FireSection, "RetaliationDamageFactor", Retaliation.DefaultFactor, "Share of the absorbed damage that comes back as fire, once per attack, burning over a few seconds (FullRetaliation sets which wards' absorption counts): 0 = none, 1 = all of it.", new AcceptableValueRange<float>(0f, 2f));
+            MoltenFullRetaliation = Server(FireSection, "FullRetaliation", Retaliation.DefaultFull, FullRetaliationText("burn", "Molten Core"));
+            MoltenBurnSeconds = Server(FireSection, "BurnSeconds", MoltenCore.DefaultBurnSeconds, "How long each attack's burn lasts. Every attack adds its own stack, burning its fire evenly over this time, and the stacks burn side by side. Water makes them run out six times as fast.", new AcceptableValueRange<float>(1f, 30f));
+            MoltenMaxStacks = Server(FireSection, "MaxStacks", MoltenCore.DefaultMaxStacks, "The most burn stacks one attacker carries at once; an attack beyond it replaces the oldest stack. 0 = no limit.", new AcceptableValueRange<int>(0, 100));
 
             FrostcoreEnabled = Server(FrostSection, "FrostcoreEnabled", true, "Whether wards running the Frostcore chill hostile creatures, and players without access who have PvP on, inside their radius. Whether it is a core at all, and its max energy, come from [Cores] List. Off: it works like any other core.");
-            FrostSlowPercent = Server(FrostSection, "SlowPercent", 60f, "The most a chill slows its target, in percent, before frost resistance. Frostcore and Liquid Frost alike.", new AcceptableValueRange<float>(0f, 100f));
-            FrostSlowStepPercent = Server(FrostSection, "SlowStepPercent", 5f, "How much the chill grows each second inside the radius, and thaws each second outside, in percent, before frost resistance. Frostcore and Liquid Frost alike.", new AcceptableValueRange<float>(1f, 100f));
+            FrostSlowPercent = Server(FrostSection, "SlowPercent", Frostcore.DefaultSlowPercent, "The most a chill slows its target, in percent, before frost resistance. Frostcore and Liquid Frost alike.", new AcceptableValueRange<float>(0f, 100f));
+            FrostSlowStepPercent = Server(FrostSection, "SlowStepPercent", Frostcore.DefaultStepPercent, "How much the chill grows each second inside the radius, and thaws each second outside, in percent, before frost resistance. Frostcore and Liquid Frost alike.", new AcceptableValueRange<float>(1f, 100f));
             // Category overrides the section heading in the manager, grouping the Liquid Frost
             // keys apart from the other frost settings while they stay in [Frost] in the file.
             LiquidFrostEnabled = Server(FrostSection, "LiquidFrostEnabled", true, "Whether wards running the Liquid Frost chill like a Frostcore and also freeze their targets with frost damage each second, paid from their energy. Whether it is a core at all, and its max energy, come from [Cores] List. Off: it works like any other core.", heading: LiquidFrostHeading);
-            LiquidFrostDamagePercent = Server(FrostSection, "LiquidFrostDamagePercent", 1f, "Frost damage each second to a target inside a Liquid Frost ward, in percent of its max health, before frost resistance and armour.", new AcceptableValueRange<float>(0f, 100f), heading: LiquidFrostHeading, displayName: "DamagePercent");
-            LiquidFrostEnergyPerDamage = Server(FrostSection, "LiquidFrostEnergyPerDamage", 0.5f, "Energy the Liquid Frost wards pay per point of frost damage actually dealt, split evenly between them. It does not start the recharge cooldown.", new AcceptableValueRange<float>(0f, 10f), heading: LiquidFrostHeading, displayName: "EnergyPerDamage");
+            LiquidFrostDamagePercent = Server(FrostSection, "LiquidFrostDamagePercent", LiquidFrost.DefaultDamagePercent, "Frost damage each second to a target inside a Liquid Frost ward, in percent of its max health, before frost resistance and armour.", new AcceptableValueRange<float>(0f, 100f), heading: LiquidFrostHeading, displayName: "DamagePercent");
+            LiquidFrostEnergyPerDamage = Server(FrostSection, "LiquidFrostEnergyPerDamage", LiquidFrost.DefaultEnergyPerDamage, "Energy the Liquid Frost wards pay per point of frost damage actually dealt, split evenly between them. It does not start the recharge cooldown.", new AcceptableValueRange<float>(0f, 10f), heading: LiquidFrostHeading, displayName: "EnergyPerDamage");
 
             // Bound through Entry, not Server, so each player sets logging locally and the server
             // never overrides it.
@@ -217,9 +217,9 @@ namespace WardCores
             Move("FullRetaliation", FullRetaliation);
             Move("StaggerAttackers", StaggerAttackers);
 
-            // The -1 default marks a key missing from the file, and the legacy > 0 check below
+            // The NotInFile default marks a key missing from the file, and the legacy > 0 check below
             // skips it.
-            ConfigEntry<float> max = _config.Bind(LegacyThunderstoneSection, "MaxEnergy", -1f, "");
+            ConfigEntry<float> max = _config.Bind(LegacyThunderstoneSection, "MaxEnergy", NotInFile, "");
             float legacy = max.Value;
             // Removing the definition drops the key from the file on the next save, so the old
             // section empties out.
@@ -228,7 +228,7 @@ namespace WardCores
             // has copied the old Enabled value.
             if (legacy > 0f && ThunderstoneEnabled.Value)
             {
-                CoreList.Value = CoreTable.Append(CoreList.Value, LegacyThunderstoneSection, legacy);
+                CoreList.Value = CoreTable.Append(CoreList.Value, Thunderstone.Prefab, legacy);
                 Plugin.Log.LogInfo($"[{LegacyThunderstoneSection}] MaxEnergy {legacy.ToString(CultureInfo.InvariantCulture)} moved into [Cores] List");
             }
             // Saves at once so the moved values and removed keys are in the file before anything

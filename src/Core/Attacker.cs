@@ -83,7 +83,7 @@ namespace WardCores.Core
             for (var i = 0; i < shares.Count; i++)
             {
                 var kind = (int)kinds[i];
-                if (kind == 0) { totalAsCost += shares[i]; continue; }
+                if (kinds[i] == StrikeKind.None) { totalAsCost += shares[i]; continue; }
                 // Non-positive shares of a returning kind neither return energy nor draw a strike.
                 if (shares[i] <= 0f) continue;
 

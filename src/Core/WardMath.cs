@@ -129,8 +129,8 @@ namespace WardCores.Core
 
         private static double Seconds(long ticks)
         {
-            // 10,000,000 ticks per second; negative spans count as zero.
-            return Math.Max(0L, ticks) / 10000000.0;
+            // Negative spans count as zero.
+            return Math.Max(0L, ticks) / (double)TimeSpan.TicksPerSecond;
         }
 
         private static double Clamp01(float value)

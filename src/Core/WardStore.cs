@@ -78,7 +78,7 @@ namespace WardCores.Core
             string core = zdo != null ? CorePrefab(zdo) : null;
             if (core == Thunderstone.Prefab && Settings.ThunderstoneEnabled.Value)
                 return StrikeKind.Lightning;
-            if (core == "MoltenCore" && Settings.MoltenEnabled.Value)
+            if (core == MoltenCore.Prefab && Settings.MoltenEnabled.Value)
                 return StrikeKind.Fire;
             return StrikeKind.None;
         }

@@ -15,7 +15,7 @@ namespace WardCores.Effects
 
             // Chilled has no lookalike name of its own, so its display name is set here after it
             // is created.
-            var chilled = Add<Chilled>(db, "WardCores_Chilled", SEMan.s_statusEffectFrost);
+            var chilled = Add<Chilled>(db, Chilled.Name, SEMan.s_statusEffectFrost);
             if (chilled != null) chilled.m_name = Lang.Chilled;
 
             var burn = Add<MoltenBurn>(db, MoltenBurn.Name, SEMan.s_statusEffectBurning);

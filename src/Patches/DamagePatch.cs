@@ -25,9 +25,9 @@ namespace WardCores.Patches
         /// <summary>
         /// Indexed by (int)StrikeKind, sized for three kinds.
         /// </summary>
-        private static readonly float[] Returned = new float[3];
-        private static readonly bool[] Strikes = new bool[3];
-        private static readonly bool[] Full = new bool[3];
+        private static readonly float[] Returned = new float[Retaliation.Kinds];
+        private static readonly bool[] Strikes = new bool[Retaliation.Kinds];
+        private static readonly bool[] Full = new bool[Retaliation.Kinds];
 
         /// <summary>
         /// Collects the charges of one attacker's hits within a frame, so one swing over many
@@ -187,8 +187,8 @@ namespace WardCores.Patches
                 }
                 // Drains already sent but not yet settled are not available again.
                 float available = WardStore.Energy(zdo, max, now) - WardRpc.PendingFor(zdo.m_uid);
-                // Wards with 0.001 or less are left out, so a near-empty ward takes no share.
-                if (available > 0.001f)
+                // Wards at or below Empty are left out, so a near-empty ward takes no share.
+                if (available > WardStore.Empty)
                 {
                     Paying.Add(ward);
                     Available.Add(available);

@@ -11,10 +11,8 @@ namespace WardCores.Patches
 {
     internal static class NumbersPatch
     {
-        private const string Shown = "#5AB4FF";
-
         // One tint tag marks the drain numbers, so they can be told apart from the game's own.
-        private static readonly string DrainTag = Palette.Tag(Shown);
+        private static readonly string DrainTag = Palette.Tag(Palette.Energy);
         private const string EnergySymbol = "⚡";
         private const float PaymentSeconds = 1f;
 
@@ -52,7 +50,7 @@ namespace WardCores.Patches
                          Vector3.up * Mathf.Max(1.5f, ward.m_hoverOffset);
             string number = amount.ToString("0.#", CultureInfo.InvariantCulture);
             DamageText.instance.ShowText(
-                DamageText.TextType.Bonus, at, Palette.Paint(Shown, EnergySymbol + number));
+                DamageText.TextType.Bonus, at, Palette.Paint(Palette.Energy, EnergySymbol + number));
         }
 
         internal static void AddPayment(PrivateArea ward, float amount)
