@@ -272,7 +272,7 @@ namespace WardCores.Effects
 
             var speed = m_character.GetSEMan().HaveStatusEffect(SEMan.s_statusEffectWet) ? MoltenCore.WetSpeed : 1f;
 
-            var before = _stacks.Count;
+            var stacksBefore = _stacks.Count;
             var fire = _stacks.Tick(TickSeconds, speed);
             SizeFlames();
             // Flames are resized even when nothing burns this tick, so they shrink as stacks
@@ -282,13 +282,13 @@ namespace WardCores.Effects
             var hit = new HitData { m_point = m_character.GetCenterPoint(), m_hitType = HitData.HitType.Burning };
             hit.m_damage.m_fire = fire;
 
-            var before2 = m_character.GetHealth();
+            var healthBefore = m_character.GetHealth();
             // An owned character ticks here; damage for others is left to whoever applies it.
             m_character.ApplyDamage(hit, true, false);
 
             TickEffect?.Create(m_character.transform.position, m_character.transform.rotation);
 
-            Log("tick on", Number(fire) + " fire from " + before + " stack(s), health " + Number(before2)
+            Log("tick on", Number(fire) + " fire from " + stacksBefore + " stack(s), health " + Number(healthBefore)
                 + " → " + Number(m_character.GetHealth()));
         }
 

@@ -245,9 +245,9 @@ namespace WardCores.Patches
             // Only batches closed by this frame are taken, so hits still arriving in the same
             // frame join their batch first.
             Batch.TakeClosed(Time.frameCount, Closed);
-            foreach (SplashBatch<ZDOID, PrivateArea>.Splash batch in Closed)
+            foreach (SplashBatch<ZDOID, PrivateArea>.Splash splash in Closed)
             {
-                foreach (KeyValuePair<PrivateArea, float> charge in batch.Charges())
+                foreach (KeyValuePair<PrivateArea, float> charge in splash.Charges())
                 {
                     // A ward destroyed since the hit is null by Unity's check and is skipped.
                     if (charge.Key != null && charge.Value > 0f)
@@ -259,18 +259,18 @@ namespace WardCores.Patches
                 // Returned amounts are in energy, so StrikeDamage takes the factor along with the
                 // core's retaliation factor.
                 float factor = Settings.DamageToEnergyFactor.Value;
-                if (batch.StrikesBack(StrikeKind.Lightning))
+                if (splash.StrikesBack(StrikeKind.Lightning))
                 {
-                    WardStrike.Strike(batch.Attacker, Retaliation.StrikeDamage(batch.Returned(StrikeKind.Lightning), factor, Settings.RetaliationDamageFactor.Value));
+                    WardStrike.Strike(splash.Attacker, Retaliation.StrikeDamage(splash.Returned(StrikeKind.Lightning), factor, Settings.RetaliationDamageFactor.Value));
                 }
-                if (batch.StrikesBack(StrikeKind.Fire))
+                if (splash.StrikesBack(StrikeKind.Fire))
                 {
-                    WardStrike.Burn(batch.Attacker, Retaliation.StrikeDamage(batch.Returned(StrikeKind.Fire), factor, Settings.MoltenRetaliationDamageFactor.Value));
+                    WardStrike.Burn(splash.Attacker, Retaliation.StrikeDamage(splash.Returned(StrikeKind.Fire), factor, Settings.MoltenRetaliationDamageFactor.Value));
                 }
 
                 if (Settings.LogAbsorb.Value)
                 {
-                    Plugin.Log.LogInfo($"{Plugin.Stamp()}Splash of {batch.Hits} hit(s): charged {Number(batch.Sum / batch.Hits)} ({Number(batch.Sum)} ÷ {batch.Hits})");
+                    Plugin.Log.LogInfo($"{Plugin.Stamp()}Splash of {splash.Hits} hit(s): charged {Number(splash.Sum / splash.Hits)} ({Number(splash.Sum)} ÷ {splash.Hits})");
                 }
             }
         }

@@ -68,11 +68,11 @@ namespace WardCores.Patches
 
         private static string Status(PrivateArea area, ZDO zdo, float energy, float max, long now, string fuel)
         {
-            float volume = WardStore.Holds(energy, max);
-            if (WardStore.IsReady(area, energy, max)) return Lang.Ready(volume);
-            double minutes = WardStore.SecondsUntilReady(zdo, max, now);
-            if (!double.IsInfinity(minutes)) return Lang.Charging(minutes, volume);
-            return fuel == null ? Lang.NotCharging(volume) : Lang.NeedsFuel(fuel, volume);
+            float holds = WardStore.Holds(energy, max);
+            if (WardStore.IsReady(area, energy, max)) return Lang.Ready(holds);
+            double seconds = WardStore.SecondsUntilReady(zdo, max, now);
+            if (!double.IsInfinity(seconds)) return Lang.Charging(seconds, holds);
+            return fuel == null ? Lang.NotCharging(holds) : Lang.NeedsFuel(fuel, holds);
         }
 
         // Core items on player wards are installed here; everything else goes on to the game.
@@ -174,8 +174,8 @@ namespace WardCores.Patches
             string installed = WardStore.InstalledItem(zdo);
             if (installed.Length > 0) Items.DropAt(installed, point, 1);
 
-            int bars = WardStore.FuelItems(WardStore.FuelSeconds(zdo, WardStore.Now()), false);
-            if (Settings.FuelEnabled && bars > 0) Items.DropAt(Settings.Fuel, point, bars);
+            int fuelItems = WardStore.FuelItems(WardStore.FuelSeconds(zdo, WardStore.Now()), false);
+            if (Settings.FuelEnabled && fuelItems > 0) Items.DropAt(Settings.Fuel, point, fuelItems);
         }
 
         private static void ObjectDbAwakePostfix(ObjectDB __instance)
