@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
 using UnityEngine;
-using WardCores;
 
 namespace WardCores
 {
@@ -192,8 +191,7 @@ namespace WardCores
         {
             Row row = Draft[index];
             string prefab = row.Prefab.Trim();
-            float max;
-            string problem = Core.CoreTable.Check(prefab, row.Max.Trim(), out max);
+            string problem = Core.CoreTable.Check(prefab, row.Max.Trim(), out _);
             if (problem != null)
             {
                 return problem;

@@ -1,11 +1,9 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using BepInEx.Configuration;
 using ConditionalConfigSync;
 using WardCores.Core;
-using WardCores.Net;
 
 namespace WardCores
 {

@@ -17,7 +17,7 @@ namespace WardCores.Core
             // Each pass where the cap is full removes the oldest stack and tries again. Zero or
             // negative fire or seconds add nothing. Example: with maxStacks 2 and two stacks
             // present, the first is dropped and the new one takes its place.
-            for (; fire > 0f && seconds > 0f; _ = _stacks.Remove(_stacks[0])) // oldest first
+            for (; fire > 0f && seconds > 0f; _stacks.RemoveAt(0)) // oldest first
             {
                 if (maxStacks > 0 && _stacks.Count >= maxStacks) continue;
 

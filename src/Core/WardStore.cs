@@ -108,7 +108,7 @@ namespace WardCores.Core
         /// </summary>
         internal static int FuelItems(float seconds, bool countBurning)
         {
-            double items = (double)seconds / (double)Settings.FuelSecondsPerItem.Value;
+            double items = (double)seconds / Settings.FuelSecondsPerItem.Value;
             // Example at 60 s per item: 90 s counts as 2 while burning and 1 as full items;
             // FuelRounding keeps 120.00001 s from counting as 3.
             return countBurning

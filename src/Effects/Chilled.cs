@@ -79,9 +79,9 @@ namespace WardCores.Effects
             foreach (var ward in Freezing) WardRpc.SendPay(ward, cost);
             if (Settings.LogAbsorb.Value)
                 Plugin.Log.LogInfo(Plugin.Stamp() + "Freeze " + Localization.instance.Localize(m_character.m_name) +
-                    " for " + dealt.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " frost, " +
+                    " for " + dealt.ToString("0.##", CultureInfo.InvariantCulture) + " frost, " +
                     Freezing.Count + " ward(s) pay " +
-                    cost.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture) + " each");
+                    cost.ToString("0.##", CultureInfo.InvariantCulture) + " each");
         }
     }
 }

@@ -139,7 +139,7 @@ namespace WardCores.Effects
                 if (area == null || !filter(area) || !WardAccess.IsInside(area, point)) continue;
                 // A player with access to the ward is skipped, but another ward covering the same
                 // point can still catch them.
-                if (player != null && WardStore.HasAccess(area, player.GetPlayerID())) continue; // charity
+                if (player != null && WardStore.HasAccess(area, player.GetPlayerID())) continue;
 
                 // With no list given, the first match is enough.
                 if (wards == null) return true;
@@ -185,7 +185,7 @@ namespace WardCores.Effects
             // The maximum is only checked for presence; a core that is no longer in the configured
             // list disables the ward's effects.
             if (zdo == null || !WardStore.IsPlayerWard(area) || !WardAccess.IsEnabled(area)
-                || WardStore.IsDepleted(zdo) || !WardStore.TryGetMax(zdo, out var max)) return null;
+                || WardStore.IsDepleted(zdo) || !WardStore.TryGetMax(zdo, out _)) return null;
 
             return WardStore.CorePrefab(zdo);
         }

@@ -1,6 +1,5 @@
 using System.Globalization;
 using UnityEngine;
-using WardCores.Core;
 using WardCores.Effects;
 
 namespace WardCores.Net

@@ -5,7 +5,6 @@ using HarmonyLib;
 using TMPro;
 using UnityEngine;
 using WardCores.Core;
-using WardCores.Net;
 
 namespace WardCores.Patches
 {

@@ -1,4 +1,3 @@
-using BepInEx;
 using HarmonyLib;
 using UnityEngine;
 using WardCores.Core;
